@@ -410,8 +410,9 @@ namespace Valnetra.Installer
                 throw new InvalidOperationException("不能直接安装到磁盘根目录。");
             }
             string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows).TrimEnd(Path.DirectorySeparatorChar);
-            if (string.Equals(normalized, windows, StringComparison.OrdinalIgnoreCase)
-                || normalized.StartsWith(windows + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            // Where there is no Windows folder (Mono answers ""), no path lies in it.
+            if (windows.Length > 0 && (string.Equals(normalized, windows, StringComparison.OrdinalIgnoreCase)
+                || normalized.StartsWith(windows + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
             {
                 throw new InvalidOperationException("不能安装到 Windows 系统目录。");
             }
@@ -658,8 +659,8 @@ namespace Valnetra.Installer
         private static void CreateShortcut(string shortcutPath, string executable, string workingDirectory)
         {
             // Shortcuts are made through the Windows Script Host shell object, bound late with no
-            // interop assembly.
-            Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+            // interop assembly. Builds off Windows carry a stand-in for it, WScriptShell.
+            Type shellType = Type.GetType("Valnetra.Installer.WScriptShell") ?? Type.GetTypeFromProgID("WScript.Shell");
             if (shellType == null)
             {
                 throw new InvalidOperationException("系统无法创建快捷方式。");
