@@ -450,6 +450,13 @@ namespace Valnetra.Installer
                     // owned by another user. That exception sends the process to the name-based
                     // match below.
                     string fileName = process.MainModule == null ? null : process.MainModule.FileName;
+                    // Under Mono a managed app's main module is the runtime itself; the app is the
+                    // first .exe on its command line.
+                    if (Type.GetType("Mono.Runtime") != null)
+                    {
+                        fileName = File.ReadAllText("/proc/" + process.Id + "/cmdline").Split('\0')
+                            .FirstOrDefault(word => word.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) ?? fileName;
+                    }
                     if (!string.IsNullOrEmpty(fileName) && fileName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                     {
                         match = true;
