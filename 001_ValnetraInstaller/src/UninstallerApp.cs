@@ -399,7 +399,6 @@ namespace Valnetra.Installer
                         // has.
                         picture.Save(args[snapshot + 1], ImageFormat.Png);
                     }
-                    window.Close();
                 }
                 return 0;
             }
