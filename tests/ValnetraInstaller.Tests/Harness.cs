@@ -72,7 +72,11 @@ namespace Valnetra.Installer
         /// </summary>
         internal void OpenTo(string user)
         {
-            Assert.Equal(0, Process.Start("chown", "-R " + user + " " + Quote(Home) + " " + Quote(Temp)).WaitAndCode());
+            using (Process chown = Process.Start("chown", "-R " + user + " " + Quote(Home) + " " + Quote(Temp)))
+            {
+                chown.WaitForExit();
+                Assert.Equal(0, chown.ExitCode);
+            }
         }
 
         /// <summary>
@@ -109,15 +113,6 @@ namespace Valnetra.Installer
             InstallerEngine.TerminateProcessesUnderTarget(Target, null);
             Environment.CurrentDirectory = Path.GetTempPath();
             try { Directory.Delete(Root, true); } catch { }
-        }
-    }
-
-    internal static class ProcessExtensions
-    {
-        internal static int WaitAndCode(this Process process)
-        {
-            process.WaitForExit();
-            return process.ExitCode;
         }
     }
 
