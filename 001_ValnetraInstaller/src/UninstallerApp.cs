@@ -32,6 +32,7 @@ namespace Valnetra.Installer
         readonly string installDirectory;
         Thread uninstallThread;
         volatile bool cancelRequested;
+        bool filesRemoved;
 
         internal UninstallerWindow() : base(new Size(760, 540))
         {
@@ -245,6 +246,7 @@ namespace Valnetra.Installer
                         footerButton.Enabled = true;
                         footerButton.AccessibleName = "关闭";
                         if (CloseButton != null) CloseButton.Enabled = true;
+                        filesRemoved = true;
                         // uninstallThread is cleared on the UI thread, the only thread that reads
                         // it in FooterAction, OnFormClosing and the header close handler.
                         uninstallThread = null;
@@ -320,9 +322,9 @@ namespace Valnetra.Installer
                 return;
             }
             // The install folder is scheduled for removal only when the completion page is
-            // showing; closing from the confirm page, or after a failed run, leaves the folder in
-            // place.
-            if (completePage.Visible)
+            // showing after a removal ran; closing from the confirm page, after a failed run, or
+            // from the snapshot's complete page leaves the folder in place.
+            if (completePage.Visible && filesRemoved)
             {
                 // A failure to schedule the removal is swallowed so that it never blocks the
                 // window from closing after the files are already gone.
@@ -399,6 +401,7 @@ namespace Valnetra.Installer
                         // has.
                         picture.Save(args[snapshot + 1], ImageFormat.Png);
                     }
+                    window.Close();
                 }
                 return 0;
             }
