@@ -163,6 +163,9 @@ namespace Valnetra.Installer
             // normalised.
             string target = Path.GetFullPath(options.Destination.Trim().Trim('"'));
             ValidateDestination(target);
+            // A trailing separator is dropped, so the parent, the folder name and the staging and
+            // backup siblings below are those of the folder itself.
+            target = target.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             // Running copies are checked before any file is touched. The second check after the
             // optional termination fails the install instead of leaving locked files behind.
             if (IsInstallationRunning(target))
@@ -278,7 +281,7 @@ namespace Valnetra.Installer
                 if (Directory.Exists(target))
                 {
                     // Only checks whether one entry exists, without listing the whole folder.
-                    bool hasEntries = Directory.EnumerateFileSystemEntries(target).GetEnumerator().MoveNext();
+                    bool hasEntries = Directory.EnumerateFileSystemEntries(target).Any();
                     bool hasMarker = File.Exists(Path.Combine(target, MarkerName));
                     // A non-empty folder is replaced only when it carries the marker from an
                     // earlier install. Otherwise unrelated user files would be moved aside.

@@ -36,6 +36,10 @@ namespace Valnetra.Installer
                 Assert.False(File.Exists(Path.Combine(box.Desktop, "mirovia VALNETRA Studio.lnk")));
                 Assert.Equal(new[] { box.Target }, Directory.GetDirectories(Path.GetDirectoryName(box.Target)));
                 Assert.Equal(2, File.ReadAllLines(box.Log).Count(line => line.EndsWith("silent install ok")));
+
+                // The same folder with a trailing separator is updated in place too.
+                Assert.Equal(0, box.Run(Sandbox.Setup, "--silent " + Sandbox.Quote(box.Target + "/") + " --no-shortcuts"));
+                Assert.Equal(new[] { box.Target }, Directory.GetDirectories(Path.GetDirectoryName(box.Target)));
             }
         }
 
