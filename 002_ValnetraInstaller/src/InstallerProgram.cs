@@ -262,9 +262,6 @@ namespace Valnetra.Installer
         // 优先等待旧 EXE 自行退出并释放文件；超时后再按 exe 路径精准终止。
         private static void WaitForInstallTargetFree(int processId, string target, TimeSpan timeout)
         {
-            // One deadline covers both the wait for the old process and the polling below, so the
-            // total wait is at most the timeout.
-            DateTime deadline = DateTime.UtcNow + timeout;
             try
             {
                 using (Process old = Process.GetProcessById(processId))
@@ -279,6 +276,9 @@ namespace Valnetra.Installer
                 // 原进程已结束
             }
 
+            // The polling below gets its own deadline, counted from the end of the wait for the old
+            // process, so an old process that never exits is still terminated.
+            DateTime deadline = DateTime.UtcNow + timeout;
             // Allows 8 seconds of grace after the old process exits before anything is terminated,
             // then retries termination every 4 seconds.
             DateTime terminateAt = DateTime.UtcNow + TimeSpan.FromSeconds(8);
