@@ -25,6 +25,7 @@ namespace Valnetra.Installer
         private Label progressStageOne;
         private Label progressStageTwo;
         private Label progressStageThree;
+        private Label shortcutValue;
         /// <summary>
         /// A non-null value means an install is in progress. Both the header close button and
         /// FooterAction use it to decide between cancelling and closing. It is cleared only on the
@@ -264,7 +265,7 @@ namespace Valnetra.Installer
             card.Controls.Add(divider);
             var shortcut = Ui.Label("桌面快捷方式", 18, 87, 190, 16, 7.8f, Theme.Faint, FontStyle.Regular);
             card.Controls.Add(shortcut);
-            var shortcutValue = Ui.Label("已创建", 18, 104, 190, 18, 8.2f, Theme.Text, FontStyle.Bold);
+            shortcutValue = Ui.Label("已创建", 18, 104, 190, 18, 8.2f, Theme.Text, FontStyle.Bold);
             card.Controls.Add(shortcutValue);
             var desktop = Ui.Label("安装位置", 348, 87, 190, 16, 7.8f, Theme.Faint, FontStyle.Regular);
             card.Controls.Add(desktop);
@@ -384,12 +385,15 @@ namespace Valnetra.Installer
                     OnUi(delegate
                     {
                         ShowPage(completePage);
+                        shortcutValue.Text = options.CreateDesktopShortcut ? "已创建" : "未创建";
                         footerButton.Text = "关闭";
                         footerButton.AccessibleName = "关闭";
+                        footerButton.Enabled = true;
                         footerText.Text = "极物，为设计而生";
                         if (CloseButton != null)
                             CloseButton.Enabled = true;
                         installThread = null;
+                        cancelRequested = false;
                     });
                 }
                 catch (OperationCanceledException)
