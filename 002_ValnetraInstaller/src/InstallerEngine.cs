@@ -27,7 +27,7 @@ namespace Valnetra.Installer
         /// close running copies.
         /// </summary>
         [ThreadStatic]
-        private static bool muteRunningAppFlag;
+        private static bool canTakeOverRunningApp;
 
         /// <summary>
         /// Size of the unpacked application, used for display. The free-space check in Install uses
@@ -69,21 +69,16 @@ namespace Valnetra.Installer
         }
 
         /// <summary>
-        /// Both properties read the calling thread's copy of the flag.
+        /// Reads the calling thread's copy of the flag.
         /// </summary>
         internal static bool CanTakeOverRunningApp
         {
-            get { return muteRunningAppFlag; }
-        }
-
-        private static bool muteRunningApp
-        {
-            get { return muteRunningAppFlag; }
+            get { return canTakeOverRunningApp; }
         }
 
         internal static void AllowTakingOverRunningApp()
         {
-            muteRunningAppFlag = true;
+            canTakeOverRunningApp = true;
         }
 
         // True when the current process holds an Administrator token
@@ -170,7 +165,7 @@ namespace Valnetra.Installer
             // optional termination fails the install instead of leaving locked files behind.
             if (IsInstallationRunning(target))
             {
-                if (muteRunningApp)
+                if (CanTakeOverRunningApp)
                 {
                     // The app was already asked to quit; whatever is still
                     // running is closed here so the file replacement below
@@ -646,7 +641,7 @@ namespace Valnetra.Installer
                 }
                 // Closes processes still running from the source folder, but only when takeover
                 // was allowed on this thread.
-                if (muteRunningApp && (attempt == 2 || attempt == 6))
+                if (CanTakeOverRunningApp && (attempt == 2 || attempt == 6))
                 {
                     report(85, "正在关闭旧版本进程");
                     // The source is scanned, because for a backup move that is where the old app
