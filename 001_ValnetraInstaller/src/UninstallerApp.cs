@@ -57,7 +57,7 @@ namespace Valnetra.Installer
 
             // 确认页
             AddTitle(confirmPage, "移除极物", "只删除应用文件，不会删除项目和素材。");
-            confirmPage.Controls.Add(BuildChip("0.4.46  BETA", 584, 54, 92, 24));
+            confirmPage.Controls.Add(BuildChip(AppVersion.Chip, 584, 54, 92, 24));
 
             RoundedPanel box = new RoundedPanel();
             box.Location = new Point(56, 132);

@@ -20,7 +20,7 @@ namespace Valnetra.Installer
         private const string UninstallerResource = "uninstall.exe";
         private const string ManifestName = "install-manifest.txt";
         private const string MarkerName = ".valnetra-install";
-        private const long MinimumFreeBytes = 360L * 1024 * 1024;
+        internal const long MinimumFreeBytes = 360L * 1024 * 1024;
         /// <summary>
         /// Thread-static, so each thread starts with false. AllowTakingOverRunningApp must run on
         /// the same thread that later calls Install, or Install and MoveDirectoryWithRetry will not
@@ -309,7 +309,7 @@ namespace Valnetra.Installer
                 // The marker is written after the move, so only a completed install lets a later
                 // run replace this folder.
                 File.WriteAllText(Path.Combine(target, MarkerName),
-                    "VALNETRA Studio\r\nVersion=0.4.46\r\nBrand=mirovia\r\n",
+                    AppVersion.Marker,
                     new UTF8Encoding(true));
                 // Same file name as in staging, now resolved under target, because staging no
                 // longer exists after the move.
@@ -760,7 +760,7 @@ namespace Valnetra.Installer
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\VALNETRAStudio"))
             {
                 key.SetValue("DisplayName", "mirovia VALNETRA Studio");
-                key.SetValue("DisplayVersion", "0.4.46");
+                key.SetValue("DisplayVersion", AppVersion.Display);
                 key.SetValue("Publisher", "VALNETRA");
                 key.SetValue("InstallLocation", directory);
                 key.SetValue("DisplayIcon", executable + ",0");

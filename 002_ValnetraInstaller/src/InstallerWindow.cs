@@ -69,7 +69,7 @@ namespace Valnetra.Installer
             var latin = Ui.Label("VALNETRA Studio", 166, 42, 170, 26, 11.2f, Theme.Muted, FontStyle.Regular);
             latin.Font = Ui.LatinFont(11.2f, FontStyle.Regular);
             configPage.Controls.Add(latin);
-            configPage.Controls.Add(BuildChip("0.4.46  BETA", 584, 38, 92, 24));
+            configPage.Controls.Add(BuildChip(AppVersion.Chip, 584, 38, 92, 24));
 
             var card = new RoundedPanel { Location = new Point(56, 82), Size = new Size(648, 178), FillColor = Theme.Surface, BorderColor = Theme.FieldBorder };
             configPage.Controls.Add(card);
@@ -207,7 +207,7 @@ namespace Valnetra.Installer
             progressPage.Controls.Add(card);
             var name = Ui.Label("极物 VALNETRA Studio", 18, 15, 300, 24, 9.1f, Theme.Text, FontStyle.Bold);
             card.Controls.Add(name);
-            var version = Ui.Label("0.4.46", 520, 15, 110, 24, 8.1f, Theme.Muted, FontStyle.Regular);
+            var version = Ui.Label(AppVersion.Display, 520, 15, 110, 24, 8.1f, Theme.Muted, FontStyle.Regular);
             version.TextAlign = ContentAlignment.MiddleRight;
             card.Controls.Add(version);
             progressBar = new ProgressBarEx();
@@ -249,7 +249,7 @@ namespace Valnetra.Installer
             completePage.Controls.Add(eyebrow);
             var heading = Ui.Label("准备好了", 56, 50, 300, 44, 21f, Theme.Text, FontStyle.Bold);
             completePage.Controls.Add(heading);
-            completePage.Controls.Add(BuildChip("0.4.46  BETA", 584, 54, 92, 24));
+            completePage.Controls.Add(BuildChip(AppVersion.Chip, 584, 54, 92, 24));
             var card = new RoundedPanel { Location = new Point(56, 132), Size = new Size(648, 142), FillColor = Theme.Surface, BorderColor = Theme.FieldBorder };
             completePage.Controls.Add(card);
             var badge = new RoundedPanel { Location = new Point(18, 18), Size = new Size(44, 44), FillColor = Theme.Accent, BorderColor = Theme.Accent, Radius = 11 };
@@ -353,7 +353,7 @@ namespace Valnetra.Installer
             // the free space can't be read, UpdateAvailableSpace treats any value of zero or below
             // as unreadable, and that also fails this check, so an unreadable drive blocks the
             // install instead of passing it.
-            if (InstallerEngine.GetAvailableBytes(destination) < 360L * 1024L * 1024L)
+            if (InstallerEngine.GetAvailableBytes(destination) < InstallerEngine.MinimumFreeBytes)
             {
                 ShowError("所选磁盘可用空间不足，请至少保留 360 MB。");
                 return;
