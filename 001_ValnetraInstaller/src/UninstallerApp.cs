@@ -222,7 +222,6 @@ namespace Valnetra.Installer
             {
                 try
                 {
-                    string directory = installDirectory;
                     // The callback takes a progress value for the bar and the percent label, plus
                     // a status line; it only queues the update onto the UI thread.
                     Action<int, string> report = delegate(int value, string status)
@@ -237,7 +236,7 @@ namespace Valnetra.Installer
                     // The engine polls this delegate. cancelRequested is volatile so the worker
                     // sees a write from the UI thread, and it is reset to false before each run.
                     Func<bool> cancelled = delegate { return cancelRequested; };
-                    UninstallEngine.RemoveFiles(directory, report, cancelled);
+                    UninstallEngine.RemoveFiles(installDirectory, report, cancelled);
                     OnUi(delegate
                     {
                         ShowPage(completePage);

@@ -129,7 +129,7 @@ namespace Valnetra.Installer
                     string parent = Path.GetDirectoryName(directory.TrimEnd(Path.DirectorySeparatorChar));
                     // A rootless path with no existing ancestor is treated as writable.
                     // CreateDirectory in Install then reports the real failure.
-                    return string.IsNullOrEmpty(parent) ? true : CanWriteToDirectory(parent);
+                    return string.IsNullOrEmpty(parent) || CanWriteToDirectory(parent);
                 }
                 // A unique name with CreateNew means the probe never overwrites an existing file.
                 probe = Path.Combine(directory, ".valnetra-write-probe-" + Guid.NewGuid().ToString("N") + ".tmp");

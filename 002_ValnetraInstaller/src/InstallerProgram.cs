@@ -122,7 +122,7 @@ namespace Valnetra.Installer
                     Application.DoEvents();
                     using (Bitmap bitmap = new Bitmap(preview.Width, preview.Height))
                     {
-                        preview.DrawToBitmap(bitmap, new System.Drawing.Rectangle(0, 0, preview.Width, preview.Height));
+                        preview.DrawToBitmap(bitmap, new Rectangle(0, 0, preview.Width, preview.Height));
                         bitmap.Save(args[snapshotIndex + 1], ImageFormat.Png);
                     }
                     preview.Close();

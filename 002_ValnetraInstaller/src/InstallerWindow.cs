@@ -75,9 +75,9 @@ namespace Valnetra.Installer
             configPage.Controls.Add(card);
             var label = Ui.Label("安装位置", 18, 11, 180, 22, 8.8f, Theme.Text, FontStyle.Bold);
             card.Controls.Add(label);
-            var capacity = Ui.Label("仅为当前用户安装", 430, 11, 200, 22, 8.3f, Theme.Faint, FontStyle.Regular);
-            capacity.TextAlign = ContentAlignment.MiddleRight;
-            card.Controls.Add(capacity);
+            var scope = Ui.Label("仅为当前用户安装", 430, 11, 200, 22, 8.3f, Theme.Faint, FontStyle.Regular);
+            scope.TextAlign = ContentAlignment.MiddleRight;
+            card.Controls.Add(scope);
             var pathBox = new RoundedPanel { Location = new Point(18, 36), Size = new Size(612, 44), FillColor = Theme.Field, BorderColor = Theme.FieldBorder, Radius = 9 };
             card.Controls.Add(pathBox);
             var icon = new FolderGlyph();
@@ -267,10 +267,10 @@ namespace Valnetra.Installer
             card.Controls.Add(shortcut);
             shortcutValue = Ui.Label("已创建", 18, 104, 190, 18, 8.2f, Theme.Text, FontStyle.Bold);
             card.Controls.Add(shortcutValue);
-            var desktop = Ui.Label("安装位置", 348, 87, 190, 16, 7.8f, Theme.Faint, FontStyle.Regular);
-            card.Controls.Add(desktop);
-            var desktopValue = Ui.Label("本地应用目录", 348, 104, 250, 18, 8.2f, Theme.Text, FontStyle.Bold);
-            card.Controls.Add(desktopValue);
+            var location = Ui.Label("安装位置", 348, 87, 190, 16, 7.8f, Theme.Faint, FontStyle.Regular);
+            card.Controls.Add(location);
+            var locationValue = Ui.Label("本地应用目录", 348, 104, 250, 18, 8.2f, Theme.Text, FontStyle.Bold);
+            card.Controls.Add(locationValue);
             AddNotice(completePage, "你的项目、素材与设置会在首次启动后保存在本机。", 290);
             var button = new UiButton();
             button.Text = "启动极物";
@@ -378,8 +378,7 @@ namespace Valnetra.Installer
             {
                 try
                 {
-                    var result = InstallerEngine.Install(options, ReportProgress, delegate { return cancelRequested; });
-                    completedInstall = result;
+                    completedInstall = InstallerEngine.Install(options, ReportProgress, delegate { return cancelRequested; });
                     // installThread is cleared only after the page switch. That way, a Close
                     // issued in between still sees the thread as running.
                     OnUi(delegate
