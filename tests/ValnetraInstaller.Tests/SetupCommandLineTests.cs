@@ -9,8 +9,8 @@ using Xunit;
 namespace Valnetra.Installer
 {
     /// <summary>
-    /// Setup's command line, jobs 5 to 8: the built setup, with its embedded app and uninstaller,
-    /// started under Mono.
+    /// Setup's command line: the built setup, with its embedded app and uninstaller, started
+    /// under Mono.
     /// </summary>
     public class SetupCommandLineTests
     {

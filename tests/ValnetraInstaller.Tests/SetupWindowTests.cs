@@ -9,8 +9,7 @@ using static Valnetra.Installer.WindowDriver;
 namespace Valnetra.Installer
 {
     /// <summary>
-    /// Setup's window, jobs 1 to 4: the real InstallerWindow in this process, clicked as a user
-    /// clicks it.
+    /// Setup's window: the real InstallerWindow in this process, clicked as a user clicks it.
     /// </summary>
     public class SetupWindowTests
     {

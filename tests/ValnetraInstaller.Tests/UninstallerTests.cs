@@ -10,7 +10,7 @@ using static Valnetra.Installer.WindowDriver;
 namespace Valnetra.Installer
 {
     /// <summary>
-    /// The uninstaller, jobs 9 to 11: the Uninstall.exe that setup wrote into an install folder.
+    /// The uninstaller: the Uninstall.exe that setup wrote into an install folder.
     /// </summary>
     public class UninstallerTests
     {
