@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -53,7 +54,7 @@ namespace Valnetra.Installer
                 // Folders the payload brought are removed once they are empty.
                 string folder = Path.GetDirectoryName(path);
                 while (folder.Length > root.Length && Directory.Exists(folder)
-                    && !Directory.EnumerateFileSystemEntries(folder).GetEnumerator().MoveNext())
+                    && !Directory.EnumerateFileSystemEntries(folder).Any())
                 {
                     Directory.Delete(folder);
                     folder = Path.GetDirectoryName(folder);
